@@ -24,18 +24,17 @@ internal sealed class HiVaultRegistrationClient(HttpClient http, IOptions<HiVaul
         InternalRegistrationTenantRequest body,
         CancellationToken cancellationToken)
     {
-        // The path is relative, so it resolves against HttpClient.BaseAddress. Sending through
-        // Http directly skips the timeout mapping in SendRequestAsync.
+        // The path is relative, so it resolves against HttpClient.BaseAddress.
         using var request = Create(HttpMethod.Post, "internal/registrations/tenants", token);
         request.Content = new StringContent(JsonSerializer.Serialize(body, new JsonSerializerOptions(JsonSerializerDefaults.Web)), Encoding.UTF8, "application/json");
-        using var response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        using var response = await SendRequestAsync(request, cancellationToken).ConfigureAwait(false);
         return await ReadRequiredAsync<TenantResponse>(response, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<bool> ActivateAsync(string token, Guid tenantId, CancellationToken cancellationToken)
     {
         using var request = Create(HttpMethod.Post, $"internal/registrations/tenants/{tenantId:D}/activate", token);
-        using var response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        using var response = await SendRequestAsync(request, cancellationToken).ConfigureAwait(false);
         // 404 means there is no tenant to activate. It is checked before EnsureSuccessAsync, which
         // would throw on it.
         if (response.StatusCode == HttpStatusCode.NotFound)
@@ -47,7 +46,7 @@ internal sealed class HiVaultRegistrationClient(HttpClient http, IOptions<HiVaul
     public async Task DeletePendingAsync(string token, Guid tenantId, CancellationToken cancellationToken)
     {
         using var request = Create(HttpMethod.Delete, $"internal/registrations/tenants/{tenantId:D}", token);
-        using var response = await Http.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        using var response = await SendRequestAsync(request, cancellationToken).ConfigureAwait(false);
         // A 404 counts as already deleted, so repeating the call does not fail.
         if (response.StatusCode != HttpStatusCode.NotFound)
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);

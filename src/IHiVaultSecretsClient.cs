@@ -13,7 +13,7 @@ public interface IHiVaultSecretsClient
         WriteSecretRequest request,
         CancellationToken cancellationToken = default);
 
-    Task<SecretReadResponse> ReadAsync(
+    Task<SecretReadResponse?> ReadAsync(
         string path,
         int? version = null,
         CancellationToken cancellationToken = default);

@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record ApiKeyIdentityResponse(Guid KeyId, string Name, IReadOnlyList<string> Scopes);

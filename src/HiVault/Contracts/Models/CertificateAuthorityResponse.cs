@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record CertificateAuthorityResponse(Guid Id, string CommonName, DateTimeOffset NotAfter);

@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record CreateApiKeyRequest(string Name, IReadOnlyList<string> Scopes);

@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record InternalRegistrationTenantRequest(string Name, string OwnerEmail, TenantPlan Plan);

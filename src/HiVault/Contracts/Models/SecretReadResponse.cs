@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record SecretReadResponse(string Path, int Version, string Value, DateTimeOffset CreatedAt);

@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record SecretWriteResponse(string Path, int Version);

@@ -1,0 +1,3 @@
+namespace HiVault.Contracts.Models;
+
+public sealed record TenantPlanSummary(Guid TenantId, TenantPlan Plan, int MaxSecrets, int SecretCount, int MaxApiKeys, int ApiKeyCount);
