@@ -34,14 +34,13 @@ public sealed class TransportTests
         Assert.Equal("no_scope", forbidden.ErrorCode);
 
         await FailAsync<HiVaultConflictException>(HttpStatusCode.Conflict, """{"code":"name_taken"}""");
-        var limited = await FailAsync<HiVaultRateLimitedException>(HttpStatusCode.TooManyRequests, "{}", ("Retry-After", "30"));
+        // An unreadable error body still maps by status.
+        var limited = await FailAsync<HiVaultRateLimitedException>(HttpStatusCode.TooManyRequests, "<html>", ("Retry-After", "30"));
         Assert.Equal(TimeSpan.FromSeconds(30), limited.RetryAfter);
 
-        // An unreadable error body still maps by status, and the header's ID wins over the body's.
-        var other = await FailAsync<HiVaultApiException>(HttpStatusCode.BadGateway, "<html>", ("X-Correlation-ID", "h1"));
-        Assert.Equal((HttpStatusCode.BadGateway, "h1", null), (other.StatusCode, other.CorrelationId, other.ErrorCode));
-        var both = await FailAsync<HiVaultApiException>(HttpStatusCode.NotFound, """{"correlationId":"b1"}""", ("X-Correlation-ID", "h1"));
-        Assert.Equal("h1", both.CorrelationId);
+        // The header's correlation ID wins over the body's.
+        var other = await FailAsync<HiVaultApiException>(HttpStatusCode.BadGateway, """{"code":"down","correlationId":"b1"}""", ("X-Correlation-ID", "h1"));
+        Assert.Equal((HttpStatusCode.BadGateway, "h1", "down"), (other.StatusCode, other.CorrelationId, other.ErrorCode));
     }
 
     [Fact]
