@@ -261,15 +261,15 @@ app.MapPost("/internal/registrations/tenants/{id:guid}/activate", ([FromHeader(N
         Audit("registration.activate", id);
         return Results.NoContent();
     }));
-app.MapDelete("/internal/registrations/tenants/{id:guid}", ([FromHeader(Name = REGISTRATION_HEADER)] string? token, Guid id)
-    => !Matches(token, registrationToken) ? Error(401, "invalid_registration_token")
-        : tenants.RemoveAll(t => t.Id == id && t.Status == "pending") == 0 ? Error(404, "pending_tenant_not_found")
-        : Deleted(id));
-IResult Deleted(Guid id)
+app.MapDelete("/internal/registrations/tenants/{id:guid}", ([FromHeader(Name = REGISTRATION_HEADER)] string? token, Guid id) =>
 {
+    if (!Matches(token, registrationToken))
+        return Error(401, "invalid_registration_token");
+    if (tenants.RemoveAll(t => t.Id == id && t.Status == "pending") == 0)
+        return Error(404, "pending_tenant_not_found");
     Audit("registration.delete", id);
     return Results.NoContent();
-}
+});
 
 app.Run();
 
