@@ -49,6 +49,7 @@ app.Use(async (context, next) =>
 void Audit(string action, object target)
     => audit.Add(new AuditEntryResponse(Guid.NewGuid(), DateTimeOffset.UtcNow, action, target.ToString()!));
 IEnumerable<KeyValuePair<string, Secret>> LiveSecrets() => secrets.Where(s => !s.Value.Deleted);
+IEnumerable<ApiKey> LiveKeys() => apiKeys.Where(k => !k.Revoked);
 bool Expiring(CertificateSummary certificate, int days)
     => certificate.NotAfter > DateTimeOffset.UtcNow && certificate.NotAfter <= DateTimeOffset.UtcNow.AddDays(days);
 // A token that is not configured matches nothing.
@@ -170,12 +171,12 @@ app.MapGet("/v1/dashboard", () => Results.Ok(new DashboardSnapshot(
     cas.Count,
     certificates.Count,
     certificates.Count(c => !c.Revoked && Expiring(c, 30)),
-    apiKeys.Count(k => !k.Revoked),
+    LiveKeys().Count(),
     tenants.Count)));
 
 // API keys
 ApiKeyCreatedResponse Created(ApiKey key) => new(key.Info.Id, key.Info.Name, key.Secret, key.Info.Scopes, key.Info.CreatedAt);
-ApiKey? LiveKey(Guid id) => apiKeys.Find(k => k.Info.Id == id && !k.Revoked);
+ApiKey? LiveKey(Guid id) => LiveKeys().FirstOrDefault(k => k.Info.Id == id);
 app.MapPost("/v1/api-keys", (CreateApiKeyRequest body) =>
 {
     if (body.Scopes.Any(scope => !scopes.ContainsKey(scope)))
@@ -185,10 +186,10 @@ app.MapPost("/v1/api-keys", (CreateApiKeyRequest body) =>
     Audit("apikey.create", key.Info.Id);
     return Results.Ok(Created(key));
 });
-app.MapGet("/v1/api-keys", () => new PageResult<ApiKeyResponse>(apiKeys.Where(k => !k.Revoked).Select(k => k.Info)));
+app.MapGet("/v1/api-keys", () => new PageResult<ApiKeyResponse>(LiveKeys().Select(k => k.Info)));
 app.MapGet("/v1/api-keys/scopes", () => Results.Ok(scopes.Select(s => new ApiScopeResponse(s.Key, s.Value))));
 app.MapGet("/v1/api-keys/identity", ([FromHeader(Name = HiVaultClientConstants.API_KEY_HEADER_NAME)] string? apiKey)
-    => apiKeys.Find(k => !k.Revoked && k.Secret == apiKey) is { } key
+    => LiveKeys().FirstOrDefault(k => k.Secret == apiKey) is { } key
         ? Results.Ok(new ApiKeyIdentityResponse(key.Info.Id, key.Info.Name, key.Info.Scopes))
         : Error(401, "invalid_api_key"));
 app.MapDelete("/v1/api-keys/{id:guid}", (Guid id) =>
@@ -227,7 +228,7 @@ app.MapGet("/admin/tenants", () => new PageResult<TenantResponse>(tenants));
 app.MapGet("/admin/tenants/{id:guid}", (Guid id) => WithTenant(id, Results.Ok));
 app.MapGet("/admin/tenants/{id:guid}/status", (Guid id) => WithTenant(id, t => Results.Ok(new TenantStatusResponse(id, t.Status))));
 app.MapGet("/admin/tenants/{id:guid}/plan-summary", (Guid id) => WithTenant(id, t => Results.Ok(new TenantPlanSummary(
-    id, t.Plan, planLimits[t.Plan].Secrets, LiveSecrets().Count(), planLimits[t.Plan].ApiKeys, apiKeys.Count(k => !k.Revoked)))));
+    id, t.Plan, planLimits[t.Plan].Secrets, LiveSecrets().Count(), planLimits[t.Plan].ApiKeys, LiveKeys().Count()))));
 app.MapPatch("/admin/tenants/{id:guid}/plan", (Guid id, UpdateTenantPlanRequest body) => WithTenant(id, t =>
 {
     tenants[TenantIndex(id)] = t = t with { Plan = body.Plan };
