@@ -74,9 +74,8 @@ internal abstract class HiVaultHttpClientBase
         // Every request asks for 100 items per page. For example, "v1/audit?action=x" becomes
         // "v1/audit?action=x&pageSize=100".
         var pagePath = requestPath + (requestPath.Contains('?') ? "&" : "?") + "pageSize=100";
-        // This holds the full path of the next request, not the raw token. The first request
-        // carries no token.
-        var continuationToken = pagePath;
+        // The first request carries no token.
+        var nextRequestPath = pagePath;
         var pages = 0;
         while (true)
         {
@@ -84,7 +83,7 @@ internal abstract class HiVaultHttpClientBase
             // Checked before sending, so no more than _maxPages requests are made.
             if (_maxPages > 0 && pages >= _maxPages)
                 throw new HiVaultPaginationLimitException(pages, items.Count);
-            using var response = await SendGetAsync(continuationToken, cancellationToken);
+            using var response = await SendGetAsync(nextRequestPath, cancellationToken);
             var pageItems = await ReadRequiredAsync<IReadOnlyList<T>>(response, cancellationToken);
             pages++;
             // Written as a subtraction so a large page count cannot overflow, and items.Count
@@ -104,7 +103,7 @@ internal abstract class HiVaultHttpClientBase
                 throw new HiVaultProtocolException("The API returned a repeated continuation token.");
             // Each token is escaped and appended to pagePath, never to the previous request path,
             // so tokens do not pile up in the query.
-            continuationToken = pagePath + "&continuationToken=" + Uri.EscapeDataString(next);
+            nextRequestPath = pagePath + "&continuationToken=" + Uri.EscapeDataString(next);
         }
     }
 
