@@ -77,8 +77,7 @@ internal sealed class HiVaultTenantsClient : HiVaultHttpClientBase, IHiVaultTena
     {
         // The token is checked on each call, not in the constructor, so a client built without one
         // still serves the non-bootstrap methods.
-        var bootstrapToken = _bootstrapToken;
-        if (string.IsNullOrWhiteSpace(bootstrapToken))
+        if (string.IsNullOrWhiteSpace(_bootstrapToken))
         {
             throw new InvalidOperationException("The BootstrapToken client option is required for the initial tenant setup.");
         }
@@ -94,7 +93,7 @@ internal sealed class HiVaultTenantsClient : HiVaultHttpClientBase, IHiVaultTena
         };
         // This is set on the message, not on the shared HttpClient, so later requests never carry
         // the token.
-        message.Headers.Add("X-HiVault-Bootstrap-Token", bootstrapToken);
+        message.Headers.Add("X-HiVault-Bootstrap-Token", _bootstrapToken);
 
         using var response = await SendRequestAsync(message, cancellationToken);
         return await ReadRequiredAsync<TenantResponse>(response, cancellationToken);
@@ -136,15 +135,14 @@ internal sealed class HiVaultTenantsClient : HiVaultHttpClientBase, IHiVaultTena
     /// </summary>
     private HttpRequestMessage CreateBootstrapRequest(HttpMethod method, string uri)
     {
-        var bootstrapToken = _bootstrapToken;
-        if (string.IsNullOrWhiteSpace(bootstrapToken))
+        if (string.IsNullOrWhiteSpace(_bootstrapToken))
         {
             throw new InvalidOperationException("The BootstrapToken client option is required for the initial tenant setup.");
         }
 
         return new HttpRequestMessage(method, uri)
         {
-            Headers = { { "X-HiVault-Bootstrap-Token", bootstrapToken } }
+            Headers = { { "X-HiVault-Bootstrap-Token", _bootstrapToken } }
         };
     }
 }
